@@ -33,7 +33,7 @@ public class ValkeyTests
     }
 
     [Fact]
-    public async Task LogsConnectedThenLostThenRestored()
+    public async Task LogsConnectedThenLostAndRestored()
     {
         var logger = new RecordingLogger();
         using var provider = Resolve(Config(("Endpoints:0", "localhost:6379"), ("AllowAdmin", "true")), logger);
